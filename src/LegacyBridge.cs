@@ -16,7 +16,7 @@ public static class LegacyBridge
 
     public static Action Decide(bool isSingleFile, string processPath, Target target)
     {
-        bool legacyName = string.Equals(Path.GetFileName(processPath), "4FinalLauncher.exe", StringComparison.OrdinalIgnoreCase);
+        bool legacyName = string.Equals(Path.GetFileName(processPath), ManifestBuilder.LegacyLauncherFileName, StringComparison.OrdinalIgnoreCase);
         return !isSingleFile || !legacyName ? Action.Continue
              : target is Target.Missing or Target.Older ? Action.CopyThenHandOver
              : Action.HandOver;
@@ -24,7 +24,7 @@ public static class LegacyBridge
 
     /// The canonical sibling of the running bridge.
     public static string TargetPath(string processPath) =>
-        Path.Combine(Path.GetDirectoryName(processPath)!, "4ForeverLauncher.exe");
+        Path.Combine(Path.GetDirectoryName(processPath)!, ManifestBuilder.LauncherFileName);
 
     /// Prepares the sibling per the guard and returns its path, or null when there is nothing
     /// to hand over or the copy failed. If the copy fails over an older sibling, that sibling is

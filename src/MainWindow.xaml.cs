@@ -394,7 +394,7 @@ public partial class MainWindow : Window
             {
                 // No progress object: the bar does not move during a restore.
                 await new PatchService(Http, manifestUrl, new HashCache(HashCache.DefaultFile))
-                    .ApplyAsync(_manifest, changed, gameDir, null, _closing.Token);
+                    .ApplyAsync(manifest, changed, gameDir, null, _closing.Token);
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
@@ -408,7 +408,7 @@ public partial class MainWindow : Window
             }
         }
         // Checked after the restore; PLAY ANYWAY goes on, and the method returns true either way.
-        var unknown = Diagnostics.UnknownDlls(gameDir, _manifest);
+        var unknown = Diagnostics.UnknownDlls(gameDir, manifest);
         if (unknown.Count > 0 && Dialog.Ask(this, "Unknown files in the game folder",
             Tr.Format("These files are not part of priviTra. Files like these are used to inject cheats, and they can keep the game from working:\n\n{0}\n\nMove them to a quarantine folder?", string.Join("\n", unknown)),
             "QUARANTINE", "PLAY ANYWAY"))

@@ -50,16 +50,16 @@ public static class ManifestBuilder
         IEnumerable<string> excludes, HashCache? cache, IProgress<PatchProgress>? progress,
         CancellationToken ct)
     {
-        // The trailing backslash makes the slice below yield paths like "Data/a.pak" with no
+        // The trailing separator makes the slice below yield paths like "Data/a.pak" with no
         // leading separator; trimming first avoids a doubled one.
-        string root = Path.GetFullPath(gameDir).TrimEnd('\\') + '\\';
+        string root = Path.GetFullPath(gameDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         if (!Directory.Exists(root)) throw new DirectoryNotFoundException($"Game folder not found: {gameDir}");
         if (launcherExe is not null && !File.Exists(launcherExe)) throw new FileNotFoundException($"Launcher not found: {launcherExe}");
 
         PatchManifest? previous = ReadPublished(outDir);
         string[] patterns = [.. DefaultExcludes.Concat(excludes).Concat(ReadIgnoreFile(root))];
         List<(FileInfo Info, string Rel)> sources = [.. new DirectoryInfo(root).EnumerateFiles("*", SearchOption.AllDirectories)
-            .Select(info => (info, Rel: info.FullName[root.Length..].Replace('\\', '/')))
+            .Select(info => (info, Rel: info.FullName[root.Length..].Replace(Path.DirectorySeparatorChar, '/')))
             .Where(f => !patterns.Any(p => IsMatch(f.Rel, p)))
             .OrderBy(f => f.Rel, StringComparer.OrdinalIgnoreCase)];
         long total = sources.Sum(f => f.Info.Length);
@@ -148,7 +148,7 @@ public static class ManifestBuilder
         {
             Parallel.ForEach(missing, new ParallelOptions { MaxDegreeOfParallelism = 4, CancellationToken = ct }, f =>
             {
-                CopyBlob(Path.Combine(plan.GameDir, f.Path.Replace('/', '\\')), BlobPath(plan.OutDir, f.Sha256), f.Sha256, f.Path);
+                CopyBlob(Path.Combine(plan.GameDir, f.Path.Replace('/', Path.DirectorySeparatorChar)), BlobPath(plan.OutDir, f.Sha256), f.Sha256, f.Path);
                 progress?.Report(new PatchProgress(f.Path, Interlocked.Add(ref done, f.Size), total));
             });
         }
@@ -156,7 +156,7 @@ public static class ManifestBuilder
 
         if (manifest.Launcher is not null && plan.LauncherExe is not null && plan.LauncherChanged)
         {
-            string cached = Path.Combine(plan.OutDir, manifest.Launcher.Url.Replace('/', '\\'));
+            string cached = Path.Combine(plan.OutDir, manifest.Launcher.Url.Replace('/', Path.DirectorySeparatorChar));
             CopyBlob(plan.LauncherExe, cached, manifest.Launcher.Sha256, LauncherFileName);
             // The same executable is also published under the legacy name below.
             CopyOnTarget(cached, Path.Combine(plan.OutDir, LauncherFileName), manifest.Launcher.Size);

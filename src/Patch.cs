@@ -74,8 +74,8 @@ public static class PatchJson
         CheckRelativePath(relative);
         // The trailing separator stops a sibling like "C:\Games2\x" from passing the prefix test
         // for "C:\Games".
-        var full = Path.GetFullPath(gameDir).TrimEnd('\\') + "\\";
-        var target = Path.GetFullPath(Path.Combine(full, relative.Replace('/', '\\')));
+        var full = Path.GetFullPath(gameDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+        var target = Path.GetFullPath(Path.Combine(full, relative.Replace('/', Path.DirectorySeparatorChar)));
         // The check runs again on the normalized result, so the combined path is still confined.
         // Windows paths ignore case, hence OrdinalIgnoreCase.
         if (!target.StartsWith(full, StringComparison.OrdinalIgnoreCase))
