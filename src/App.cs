@@ -1,3 +1,5 @@
+using System.Diagnostics;
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Input;
@@ -11,12 +13,64 @@ public partial class App : Application
     const int DWMWA_WINDOW_CORNER_PREFERENCE = 33;
     const int DWMWA_BORDER_COLOR = 34;
     const int DWMWCP_ROUND = 2;
+    const int ATTACH_PARENT_PROCESS = -1;
 
     [DllImport("dwmapi.dll")]
     static extern int DwmSetWindowAttribute(IntPtr hwnd, int attribute, ref int value, int size);
 
     [DllImport("kernel32.dll")]
     static extern bool AttachConsole(int processId);
+
+    protected override void OnStartup(StartupEventArgs e)
+    {
+        base.OnStartup(e);
+        var args = e.Args;
+        ShutdownMode = ShutdownMode.OnExplicitShutdown;
+        switch (args.FirstOrDefault())
+        {
+            case "--make-manifest":
+                AttachConsole(ATTACH_PARENT_PROCESS);
+                Shutdown(MakeManifest(args));
+                return;
+            case "--install" when args.Length > 1:
+                Shutdown(RunInstallStep(() => Installer.Install(args[1])));
+                return;
+            case "--migrate-install":
+                Shutdown(RunInstallStep(Installer.MigrateInstall));
+                return;
+            case "--uninstall":
+                Shutdown(RunInstallStep(Installer.Uninstall));
+                return;
+        }
+        // A launcher started under the legacy name starts the canonical copy instead.
+        if (LegacyBridge.Prepare(LauncherUpdateService.IsSingleFile, Environment.ProcessPath!) is { } target)
+        {
+            Process.Start(new ProcessStartInfo(target) { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(target) })?.Dispose();
+            Shutdown();
+            return;
+        }
+        if (!SingleInstance.Claim(BringForward))
+        {
+            Shutdown();
+            return;
+        }
+        Tr.Language = GameSettings.Load().Language;
+        EventManager.RegisterClassHandler(typeof(Window), FrameworkElement.LoadedEvent, new RoutedEventHandler(OnWindowLoaded));
+        var prefs = LauncherPrefs.Load();
+        while (!RulesWindow.IsAccepted(prefs.RulesVersion))
+        {
+            if (new RulesWindow().ShowDialog() != true)
+            {
+                Shutdown();
+                return;
+            }
+            prefs.RulesVersion = RulesWindow.Version;
+            prefs.Save();
+        }
+        MainWindow = new MainWindow();
+        ShutdownMode = ShutdownMode.OnMainWindowClose;
+        MainWindow.Show();
+    }
 
     void BringForward()
     {
