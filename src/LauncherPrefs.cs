@@ -23,7 +23,7 @@ public sealed class LauncherPrefs
     public static LauncherPrefs Load()
     {
         var prefs = new LauncherPrefs();
-        using var key = Registry.CurrentUser.OpenSubKey(SubKey);
+        using var key = Registry.CurrentUser.OpenSubKey(SubKey) ?? Registry.CurrentUser.OpenSubKey(LegacySubKey);
         if (key is null)
             return prefs;
 
