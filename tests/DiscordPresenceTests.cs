@@ -1,6 +1,5 @@
 using System.IO.Pipes;
 using System.Text.Json;
-using Xunit;
 
 namespace Launcher.Tests;
 

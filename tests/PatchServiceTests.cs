@@ -1,5 +1,3 @@
-using Xunit;
-
 namespace Launcher.Tests;
 
 public sealed class PatchServiceTests : IDisposable
