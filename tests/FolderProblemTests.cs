@@ -5,7 +5,7 @@ public class FolderProblemTests
     const string BadName = "This folder name cannot be used. Choose another folder.";
 
     [Fact]
-    public void AGoodFolderHasNoProblem()
+    public void A_good_folder_has_no_problem()
     {
         using var dir = new TempDir();
         Assert.Null(Diagnostics.FolderProblem(Path.Combine(dir.Path, "priviTra"), Path.Combine(dir.Path, "Temp")));
@@ -17,11 +17,11 @@ public class FolderProblemTests
     [InlineData("/games/CON")]
     [InlineData("/games/priviTra.")]
     [InlineData("")]
-    public void ANameWindowsRefusesCannotBeUsed(string folder) =>
+    public void A_name_Windows_refuses_cannot_be_used(string folder) =>
         Assert.Equal(BadName, Diagnostics.FolderProblem(folder, "/nowhere"));
 
     [Fact]
-    public void NetworkOneDriveAndTemporaryFoldersAreRefused()
+    public void Network_OneDrive_and_temporary_folders_are_refused()
     {
         using var dir = new TempDir();
         Assert.StartsWith("This is a network or removable drive:", Diagnostics.FolderProblem(@"\\server\share\priviTra", dir.Path));

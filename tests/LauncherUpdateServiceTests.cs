@@ -15,7 +15,7 @@ public class LauncherUpdateServiceTests
         launcherVersion == null ? null : new LauncherRelease(launcherVersion, "launcher/x.exe", 1, new string('0', 64)), [], []);
 
     [Fact]
-    public void AnUpdateIsAvailableOnlyForANewerRelease()
+    public void An_update_is_available_only_for_a_newer_release()
     {
         using var dir = new TempDir();
         var service = Service(new Uri("http://localhost/patch_manifest.json"), dir.File("talvoLio.exe"), dir);
@@ -26,7 +26,7 @@ public class LauncherUpdateServiceTests
     }
 
     [Fact]
-    public async Task TheUpdateReplacesTheExeAndStartsIt()
+    public async Task The_update_replaces_the_exe_and_starts_it()
     {
         using var dir = new TempDir();
         dir.File("game/TClient.exe", "game");
@@ -46,7 +46,7 @@ public class LauncherUpdateServiceTests
     }
 
     [Fact]
-    public async Task ADownloadThatDoesNotMatchItsHashLeavesTheExeAlone()
+    public async Task A_download_that_does_not_match_its_hash_leaves_the_exe_alone()
     {
         using var dir = new TempDir();
         dir.File("game/TClient.exe", "game");
@@ -64,7 +64,7 @@ public class LauncherUpdateServiceTests
     }
 
     [Fact]
-    public void SwapKeepsTheOldExeAsideUntilDeleteOld()
+    public void Swap_keeps_the_old_exe_aside_until_DeleteOld()
     {
         using var dir = new TempDir();
         var exe = dir.File("talvoLio.exe", "current");
@@ -84,7 +84,7 @@ public class LauncherUpdateServiceTests
     }
 
     [Fact]
-    public void SupersedeReplacesAnOlderInstalledCopyOnly()
+    public void Supersede_replaces_an_older_installed_copy_only()
     {
         using var dir = new TempDir();
         var running = dir.File("Downloads/talvoLio.exe");
