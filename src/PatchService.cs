@@ -139,10 +139,15 @@ public sealed class PatchService : IPatchService
         string part = target + ".part";
         Directory.CreateDirectory(Path.GetDirectoryName(target)!);
 
+        // Bytes of this file already passed to onBytes: a retry, resumed or started over, reports
+        // only what goes past them.
+        long reported = 0;
         // Only success breaks out; the third failure is not caught and propagates.
         for (int attempt = 1; ; attempt++)
         {
-            try { await DownloadPartAsync(url, part, size, sha256, onBytes, ct); break; }
+            long at = 0;   // how far this attempt has got
+            Action<long> count = n => { at += n; if (at > reported) { onBytes?.Invoke(at - reported); reported = at; } };
+            try { await DownloadPartAsync(url, part, size, sha256, count, ct); break; }
             catch (Exception ex) when (attempt < Attempts && ex is HttpRequestException or IOException)
             {
                 // Only HTTP and IO errors are retried. A size or hash mismatch throws

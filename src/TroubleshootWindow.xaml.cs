@@ -26,6 +26,7 @@ public partial class TroubleshootWindow : Window
     private readonly HttpClient _http;
     private readonly PatchManifest _manifest;
     private readonly CancellationTokenSource _closing = new();
+    private CancellationTokenSource _run = new();
 
     public TroubleshootWindow(string gameDir, PatchManifest manifest, LauncherPrefs prefs,
         HttpClient http, Action repair)
@@ -46,18 +47,22 @@ public partial class TroubleshootWindow : Window
 
     private async Task RunAsync()
     {
+        // A run still in progress (CLOSE IT or FIX can start this one) is cancelled, so it cannot
+        // add rows under this one or turn the button back on early.
+        _run.Cancel();
+        var run = _run = CancellationTokenSource.CreateLinkedTokenSource(_closing.Token);
         // Kept off while a run is in progress, so a second run cannot clear and refill the rows
         // under the first.
         AgainButton.IsEnabled = false;
         Rows.Children.Clear();
         try
         {
-            await CheckAllAsync(_closing.Token);
+            await CheckAllAsync(run.Token);
         }
         catch (OperationCanceledException)
         {
-            // The button stays disabled on purpose, because nothing more will be shown.
-            return; // the window is gone
+            // The button stays disabled on purpose: the window is gone, or a newer run turns it on.
+            return;
         }
 
         AgainButton.IsEnabled = true;
