@@ -70,7 +70,7 @@ public partial class MainWindow : Window
         await RunUpdateAsync(ManifestUrl(), verifyAll: false);
     }
 
-    (string Host, int Port) Target() => (GameClient.Host(_prefs.Tester), 4816);
+    (string Host, int Port) Target() => (GameClient.Host(_prefs.Tester), GameClient.LoginPort);
 
     Uri ManifestUrl() => GameClient.Manifest(_prefs.Tester);
 

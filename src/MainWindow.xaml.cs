@@ -199,7 +199,7 @@ public partial class MainWindow : Window
         {
             // Each 50 ms tick adds 0.07 * 50 / 2000 = 0.00175, so 0 reaches MusicVolume 0.07 in 40
             // ticks, about 2 s.
-            _music.Volume = Math.Min(MusicVolume, _music.Volume + 0.07 * 50 / 2000);
+            _music.Volume = Math.Min(MusicVolume, _music.Volume + MusicVolume * 50 / 2000);
             if (_music.Volume >= MusicVolume)
                 _fade.Stop();
         };

@@ -100,7 +100,7 @@ public static class ManifestBuilder
         HashSet<string> currentPaths = new(current.Select(f => f.Path), StringComparer.OrdinalIgnoreCase);
         Dictionary<string, string> shipped = previous?.Files.ToDictionary(f => f.Path, f => f.Sha256, StringComparer.OrdinalIgnoreCase)
                                              ?? new(StringComparer.OrdinalIgnoreCase);
-        PatchManifest manifest = new(1, version ?? NextVersion(previous?.Version, DateTime.Now),
+        PatchManifest manifest = new(PatchJson.SchemaVersion, version ?? NextVersion(previous?.Version, DateTime.Now),
             shippedLauncher, current,
             [.. shipped.Keys.Concat(previous?.Delete ?? []).Where(p => !currentPaths.Contains(p)).Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(p => p, StringComparer.OrdinalIgnoreCase)]);
 

@@ -164,7 +164,7 @@ public partial class TroubleshootWindow : Window
                 Tr.Get("Close it if it does not respond."), ("CLOSE IT", CloseGame));
 
         // The Tester preference picks the host for both this and the update check below.
-        var ping = await PingAsync(GameClient.Host(_prefs.Tester), port: 4816, ct);
+        var ping = await PingAsync(GameClient.Host(_prefs.Tester), port: GameClient.LoginPort, ct);
         Row(ping == null ? Level.Error : Level.Ok, Tr.Get("Game server"),
             ping == null ? Tr.Get("Cannot be reached: check your connection or your firewall.")
                 : Tr.Format("Reachable ({0} ms)", ping.Value));
