@@ -25,7 +25,7 @@ public partial class MainWindow : Window
         }
         _tray.MouseClick += (_, args) =>
         {
-            if (args.Button == System.Windows.Forms.MouseButtons.Left)
+            if (args.Button == Forms.MouseButtons.Left)
                 Restore();
         };
         _tray.BalloonTipClicked += (_, _) => Restore();

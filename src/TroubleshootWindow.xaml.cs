@@ -99,10 +99,9 @@ public partial class TroubleshootWindow : Window
 
         if (_manifest != null)
         {
-            var manifest = _manifest;
             try
             {
-                var changed = await Task.Run(() => Diagnostics.ChangedFiles(_gameDir, manifest, ct), ct);
+                var changed = await Task.Run(() => Diagnostics.ChangedFiles(_gameDir, _manifest, ct), ct);
                 if (changed.Count > 0)
                     AntivirusRow(Tr.Format("Missing or changed: {0}. Your antivirus may have removed or blocked them.",
                         string.Join(", ", changed.Select(f => f.Path))));
@@ -120,9 +119,9 @@ public partial class TroubleshootWindow : Window
             Diagnostics.ImportsOf(exe, out is64);
             // The executable's bitness picks the folder: a 32-bit game on 64-bit Windows loads
             // from the SystemX86 folder, not System32.
-            string system32 = is64 ? Environment.SystemDirectory
-                                   : Environment.GetFolderPath(Environment.SpecialFolder.SystemX86);
-            return Diagnostics.MissingImports(exe, _gameDir, system32);
+            string systemDir = is64 ? Environment.SystemDirectory
+                                    : Environment.GetFolderPath(Environment.SpecialFolder.SystemX86);
+            return Diagnostics.MissingImports(exe, _gameDir, systemDir);
         }, ct);
         if (missing.Count == 0) Row(Level.Ok, Tr.Get("Windows components"), Tr.Get("DirectX and Visual C++ have everything the game needs."));
         // One row per runtime, listing all of its missing files, so each download is offered once.
